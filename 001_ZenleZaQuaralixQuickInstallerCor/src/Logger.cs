@@ -1,0 +1,33 @@
+using System;
+using System.Diagnostics;
+
+namespace ZenleZa.Quaralix.QuickInstallerCore
+{
+	internal static class Logger
+	{
+		/// <summary>
+		/// AutoFlush writes each entry immediately, so entries reach the file even if the process
+		/// ends abruptly.
+		/// </summary>
+		internal static void ConfigureLog(string logLocation)
+		{
+			Trace.Listeners.Add(new TextWriterTraceListener(logLocation));
+			Trace.AutoFlush = true;
+		}
+
+		internal static void LogException(Exception exception)
+		{
+			Trace.TraceError(FormatMessage(exception.ToString()));
+		}
+
+		internal static void LogInformation(string message)
+		{
+			Trace.TraceInformation(FormatMessage(message));
+		}
+
+		private static string FormatMessage(string message)
+		{
+			return $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\t{message}";
+		}
+	}
+}
