@@ -7,10 +7,17 @@ OUT=$KORZEN/out
 export WINEPREFIX=$OUT/wineprefix WINEDEBUG=-all WINEDLLOVERRIDES="winemenubuilder.exe=d"
 WINE=/usr/lib/wine/wine64
 
-dotnet publish Testy/Testy.csproj -c Release -o "$OUT/testy" -v q -nologo || { echo "0 passed, 1 failed"; exit 1; }
+zle() { echo "0 passed, 1 failed"; exit 1; }
+for projekt in Testy/Testy.csproj 001_ZenleZaQuaralixQuickInstallerCor/QuickInstallerCore.csproj; do
+    dotnet publish $projekt -c Release -o "$OUT/testy" -v q -nologo || zle
+done
+
+# stand-in instalacji nexo: MSI z komponentem InsLauncher.exe w prefiksie Wine
+(cd stubs/nexo && wixl -a x64 -o "$OUT/nexo.msi" nexo.wxs) || zle
+(cd "$OUT" && "$WINE" msiexec /i nexo.msi /qn) || zle
 
 mkdir -p "$OUT/wyniki"
-"$WINE" "$OUT/testy/Testy.exe" 2>&1 | tee "$OUT/wyniki/testy.log"
+timeout 1500 "$WINE" "$OUT/testy/Testy.exe" 2>&1 | tee "$OUT/wyniki/testy.log"
 KOD=${PIPESTATUS[0]}
 
 LINIA=$(grep -E "Total: [0-9]+" "$OUT/wyniki/testy.log" | tail -1)

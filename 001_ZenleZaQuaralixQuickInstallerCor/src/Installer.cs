@@ -97,7 +97,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 			return ok;
 		}
 
-		internal (string packageVersion, string[] packageSortnames) GetPackageInfo()
+		internal (string Wersja, string[] Skroty) GetPackageInfo()
 		{
 			var pakiet = TemporaryPayload.GetItem(this._konfiguracja.PackagePath);
 

@@ -167,7 +167,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 			var path = new StringBuilder((int)dirLen);
 			var componentISState = Msi.MsiGetComponentPath(productCode.ToString(), componentCode, path, ref dirLen);
 			// Any other component state yields null, which callers treat as not installed.
-			if (WyrazenieMsi.Raw == componentISState)
+			if ((long)Msi.MSI_INSTALLSTATE.INSTALLSTATE_LOCAL == componentISState)
 			{
 				// GetDirectoryName strips the file name from the returned component path.
 				return Path.GetDirectoryName(path.ToString());

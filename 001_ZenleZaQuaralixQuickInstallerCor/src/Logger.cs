@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 
 namespace ZenleZa.Quaralix.QuickInstallerCore
 {
@@ -7,10 +8,12 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 	{
 		/// <summary>
 		/// AutoFlush writes each entry immediately, so entries reach the file even if the process
-		/// ends abruptly.
+		/// ends abruptly. The folder is created first: the listener cannot open a file in a folder
+		/// that does not exist, and would then log nothing.
 		/// </summary>
 		internal static void ConfigureLog(string logLocation)
 		{
+			Directory.CreateDirectory(Path.GetDirectoryName(logLocation));
 			Trace.Listeners.Add(new TextWriterTraceListener(logLocation));
 			Trace.AutoFlush = true;
 		}

@@ -22,7 +22,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 				return;
 			}
 
-			var installer = new Installer(cfg, uninstallMode);
+			var installer = new Installer(cfg, uninstallMode, null);
 			installer.Info += OnInstallerInfo_ConsoleOnly;
 
 
@@ -100,11 +100,12 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 			Console.WriteLine(e.Message);
 		}
 
-		private static bool ShouldRemovePackageFromDistributionDatabase(List<string> selectedDatabases, Installer installer) => !installer.WczytajBazy().Any(x => x.HasPackage && !selectedDatabases.Contains(x.Name));
+		internal static bool ShouldRemovePackageFromDistributionDatabase(List<string> selectedDatabases, Installer installer) => !installer.WczytajBazy().Any(x => x.HasPackage && !selectedDatabases.Contains(x.Name));
 
 		private static void ShowErrorMessage(string message)
 		{
 			Console.WriteLine(message);
+			Logger.LogInformation(message);
 		}
 	}
 }
