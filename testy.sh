@@ -16,6 +16,9 @@ done
 (cd stubs/nexo && wixl -a x64 -o "$OUT/nexo.msi" nexo.wxs) || zle
 (cd "$OUT" && "$WINE" msiexec /i nexo.msi /qn) || zle
 
+bash stubs/uruchom.sh || zle
+trap 'kill $(cat "$OUT/standiny.pid") 2>/dev/null' EXIT
+
 mkdir -p "$OUT/wyniki"
 timeout 1500 "$WINE" "$OUT/testy/Testy.exe" 2>&1 | tee "$OUT/wyniki/testy.log"
 KOD=${PIPESTATUS[0]}
