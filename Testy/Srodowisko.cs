@@ -31,4 +31,15 @@ internal static class Srodowisko
     };
 
     internal static void Zainicjuj() => VelvatixKontekst.Zainicjuj(Aplikacja);
+
+    /// <summary>Polaczenie ze stand-inem serwera SQL (stubs/uruchom.sh), z nowa baza dla kazdego wywolania.</summary>
+    internal static PolaczenieMssql SerwerSql() => new()
+    {
+        Serwer = "127.0.0.1,14330",
+        Baza = "Podmiot_" + Guid.NewGuid().ToString("N")[..8],
+        Login = "sa",
+        HasloZaszyfrowane = Szyfrowanie.Zaszyfruj("haslo"),
+        KatalogSdkNexo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "nexo-sdk")),
+        KatalogKopiiBibliotekNexo = Path.Combine(KatalogDanych, "kopie_nexo"),
+    };
 }
