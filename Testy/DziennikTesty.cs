@@ -40,7 +40,7 @@ public class DziennikTesty
     [Fact]
     public void UsunStare_OszczedzaKanalyNieCzyscic()
     {
-        Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Info, "stary");
+        new DziennikKanalowy().Info("stary");
         Dziennik.Wpis(KanalLogu.ZmianyKonfiguracji, PoziomLogu.Info, "zmiana");
         var stare = DateTime.Now.AddDays(-40);
         var aplikacja = Directory.GetFiles(Dziennik.Katalog(KanalLogu.Aplikacja), "*.log");

@@ -1,3 +1,4 @@
+using Velvatix.Wspolne.Diagnostyka;
 using Velvatix.Wspolne.Konfiguracja;
 using Velvatix.Wspolne.Licencja;
 
@@ -63,6 +64,28 @@ public class LicencjaTesty
         var cofniety = ListaAplikacji.OcenaDemo(pierwsze.AddDays(3), pierwsze, pierwsze.AddDays(5), 14);
         Assert.True(cofniety.PodejrzanyZegar);
         Assert.True(cofniety.Minal);
+    }
+
+    [Fact]
+    public void InstancjaIMaska_ZaleznaOdMaszynyIProduktu_KrotkiKluczUkryty()
+    {
+        Assert.Equal(KlientLicencji.ObliczInstancje("guid", 1), KlientLicencji.ObliczInstancje("guid", 1));
+        Assert.NotEqual(KlientLicencji.ObliczInstancje("guid", 1), KlientLicencji.ObliczInstancje("guid", 2));
+        Assert.Matches("^[0-9a-f]{64}$", KlientLicencji.Instancja());
+        Assert.Equal("ABCD...5678", KlientLicencji.Maska("ABCD-1234-5678"));
+        Assert.Equal("****", KlientLicencji.Maska("ABCD-12345"));
+    }
+
+    [Fact]
+    public void PakietDiagnostyczny_NazwaWgKlucza_ABladSekcjiJakoLinia()
+    {
+        KontrolaLicencji.ZapiszKlucz("");
+        Assert.Matches(@"^Diagnostyka_Testy_DEMO_\w+_\d{8}_\d{4}\.zip$", PakietDiagnostyczny.ProponowanaNazwa());
+        KontrolaLicencji.ZapiszKlucz("KLUCZ-DO-NAZWY");
+        Assert.Contains("_LIC_", PakietDiagnostyczny.ProponowanaNazwa());
+        KontrolaLicencji.ZapiszKlucz("");
+
+        Assert.Equal("[sql] BLAD: IOException: brak\n", ZbieraczInformacji.Bezpiecznie("sql", () => throw new IOException("brak")));
     }
 
     [Theory]
