@@ -94,5 +94,6 @@ public class InstalatorTesty
         Assert.DoesNotContain("Instalacja", wyjscie);
         Assert.Contains(komunikat, File.ReadAllText(Log));
         Assert.DoesNotContain("Przyklad", Baza("Firma1"));
+        Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "QuickInstaller_*"));
     }
 }
