@@ -28,9 +28,7 @@ public class RegulyInstalatoraTesty
     public void KonfiguracjaXml_SkrotyAssemblyInfoIFlagi()
     {
         var cfg = Wczytaj("""
-            <K><Tytul>T</Tytul>
-            <UtworzSkrotNaPulpicie>false</UtworzSkrotNaPulpicie>
-            <KiP2>1</KiP2>
+            <K><Tytul>T</Tytul><UtworzSkrotNaPulpicie>false</UtworzSkrotNaPulpicie><KiP2>1</KiP2>
             <Skroty><Skrot NazwaScenariusza="S" Opis="O"><PlikIkony>i.ico</PlikIkony></Skrot></Skroty>
             <AssemblyInfo><Company>Firma</Company></AssemblyInfo><Pakiet>p.pakiet</Pakiet></K>
             """);
@@ -42,7 +40,7 @@ public class RegulyInstalatoraTesty
         Assert.Equal(("S", "O", "i.ico"), (skrot.NazwaScenariusza, skrot.Opis, skrot.PlikIkony));
         Assert.True(cfg.HasAssemblyInfo);
         Assert.Equal("p.pakiet", cfg.PackagePath);
-        Assert.Throws<System.Xml.XmlException>(() => Wczytaj("<K><Alfa>tak</Alfa></K>"));
+        Assert.Throws<FormatException>(() => Wczytaj("<K><Alfa>tak</Alfa></K>"));
     }
 
     [Fact]

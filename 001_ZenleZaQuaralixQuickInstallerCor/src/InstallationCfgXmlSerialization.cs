@@ -33,12 +33,13 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 					else if (reader.Name == XmlElementNames.UtworzSkrotNaPulpicie)
 					{
 						// Content must be an xsd:boolean (true, false, 1, 0). Anything else throws
-						// and stops loading.
-						cfg.CreateDesktopShortcut = reader.ReadElementContentAsBoolean();
+						// and stops loading. ReadString leaves the reader on the end tag, so the next
+						// element is not skipped when it follows without whitespace.
+						cfg.CreateDesktopShortcut = XmlConvert.ToBoolean(reader.ReadString());
 					}
 					else if (reader.Name == XmlElementNames.UtworzSkrotWMenuStart)
 					{
-						cfg.CreateMenuStartShortcut = reader.ReadElementContentAsBoolean();
+						cfg.CreateMenuStartShortcut = XmlConvert.ToBoolean(reader.ReadString());
 					}
 					else if (reader.Name == XmlElementNames.DostawcaInfo)
 					{
@@ -54,15 +55,15 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 					}
 					else if (reader.Name == XmlElementNames.KiP2)
 					{
-						cfg.KiP2 = reader.ReadElementContentAsBoolean();
+						cfg.KiP2 = XmlConvert.ToBoolean(reader.ReadString());
 					}
 					else if (reader.Name == XmlElementNames.Alfa)
 					{
-						cfg.Alfa = reader.ReadElementContentAsBoolean();
+						cfg.Alfa = XmlConvert.ToBoolean(reader.ReadString());
 					}
 					else if (reader.Name == XmlElementNames.WymaganyRestart)
 					{
-						cfg.RequireRestart = reader.ReadElementContentAsBoolean();
+						cfg.RequireRestart = XmlConvert.ToBoolean(reader.ReadString());
 					}
 					else if (reader.Name == XmlElementNames.PlikLogo)
 					{
