@@ -56,7 +56,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 				var (wersja, skroty) = _installer.GetPackageInfo();
 				if (wersja != Installer.GetPackageInfoErrorString)
 				{
-					_shortcuts = skroty.Select(sc => new ShortcutCfg(sc, Konfiguracja.Shortcuts?.FirstOrDefault(s => string.Equals(sc, s.NazwaScenariusza)), Konfiguracja.CreateDesktopShortcut, Konfiguracja.CreateMenuStartShortcut)).ToList();
+					_shortcuts = WindowlessInstallation.GetShortcutCfgs(skroty, Konfiguracja).ToList();
 				}
 				shortcutsList.ItemsSource = _shortcuts;
 

@@ -36,9 +36,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
             if (wersjaPakietu != "ERROR")
 			{
                 // Pozyskiwanie danych onfiguracyjnych skrótu
-				IEnumerable<ShortcutCfg> skroty = skrotyPakietu.Length == 0
-					? Enumerable.Empty<ShortcutCfg>()
-					: skrotyPakietu.Select(sc => new ShortcutCfg(sc, cfg.Shortcuts?.FirstOrDefault(s => string.Equals(sc, s.NazwaScenariusza)), cfg.CreateDesktopShortcut, cfg.CreateMenuStartShortcut));
+				IEnumerable<ShortcutCfg> skroty = GetShortcutCfgs(skrotyPakietu, cfg);
 
 				installer.SetDeployParameters(deployParams);
 			
@@ -51,6 +49,17 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 			}
 
 			installer.Info -= OnInstallerInfo_ConsoleOnly;
+		}
+
+		/// <summary>
+		/// One entry per package scenario, with the config's shortcut of the same scenario name and
+		/// the config's default targets.
+		/// </summary>
+		internal static IEnumerable<ShortcutCfg> GetShortcutCfgs(string[] skrotyPakietu, InstallationConfig cfg)
+		{
+			return skrotyPakietu.Length == 0
+				? Enumerable.Empty<ShortcutCfg>()
+				: skrotyPakietu.Select(sc => new ShortcutCfg(sc, cfg.Shortcuts?.FirstOrDefault(s => string.Equals(sc, s.NazwaScenariusza)), cfg.CreateDesktopShortcut, cfg.CreateMenuStartShortcut));
 		}
 
 		private static string ExtractArgValue(string[] args, string name)

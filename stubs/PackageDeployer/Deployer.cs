@@ -73,27 +73,18 @@ public sealed class Deployer : INotifyPropertyChanged
         var pakiet = Otworz(packageFile);
         if (pakiet is null)
             return false;
-        var ok = true;
-        foreach (var nazwa in databases)
+        var ok = WKazdejBazie(databases, (nazwa, baza) =>
         {
-            if (PlikBazy(nazwa) is not { } plik)
-            {
-                ok = false;
-                continue;
-            }
-            var baza = Baza.Wczytaj(plik);
             var brak = pakiet.Wymaga.Where(w => !baza.Pakiety.ContainsKey(w)).ToList();
             if (brak.Count > 0)
             {
                 Status = $"Baza {nazwa} nie zawiera wymaganych pakietow: {string.Join(", ", brak)}.";
-                ok = false;
-                continue;
+                return null;
             }
             Status = $"Wdrazanie pakietu {pakiet.Nazwa} {pakiet.Wersja} w bazie {nazwa}...";
             baza.Pakiety[pakiet.Nazwa] = pakiet.Wersja;
-            baza.Zapisz(plik);
-            Status = $"Pakiet {pakiet.Nazwa} wdrozony w bazie {nazwa}.";
-        }
+            return $"Pakiet {pakiet.Nazwa} wdrozony w bazie {nazwa}.";
+        });
         if (ok)
         {
             var dystrybucja = Dystrybucja();
@@ -108,19 +99,11 @@ public sealed class Deployer : INotifyPropertyChanged
         var pakiet = Otworz(packageFile);
         if (pakiet is null)
             return false;
-        var ok = true;
-        foreach (var nazwa in databases)
+        var ok = WKazdejBazie(databases, (nazwa, baza) =>
         {
-            if (PlikBazy(nazwa) is not { } plik)
-            {
-                ok = false;
-                continue;
-            }
-            var baza = Baza.Wczytaj(plik);
             baza.Pakiety.Remove(pakiet.Nazwa);
-            baza.Zapisz(plik);
-            Status = $"Pakiet {pakiet.Nazwa} usuniety z bazy {nazwa}.";
-        }
+            return $"Pakiet {pakiet.Nazwa} usuniety z bazy {nazwa}.";
+        });
         if (ok && removeFromDistributionDatabase)
         {
             var dystrybucja = Dystrybucja();
@@ -131,22 +114,40 @@ public sealed class Deployer : INotifyPropertyChanged
         return ok;
     }
 
+    /// <summary>
+    /// Zmienia kazda z baz i zapisuje ja, gdy zmiana zwrocila komunikat (ten idzie do Status po zapisie);
+    /// false, gdy ktorejs bazy nie ma albo zmiana ja odrzucila (null).
+    /// </summary>
+    private bool WKazdejBazie(IEnumerable<string> databases, Func<string, Baza, string?> zmiana)
+    {
+        var ok = true;
+        foreach (var nazwa in databases)
+        {
+            var plik = Path.Combine(_serwer!, nazwa + RozszerzenieBazy);
+            if (!File.Exists(plik))
+            {
+                Status = $"Baza {nazwa} nie istnieje.";
+                ok = false;
+                continue;
+            }
+            var baza = Baza.Wczytaj(plik);
+            if (zmiana(nazwa, baza) is not { } komunikat)
+            {
+                ok = false;
+                continue;
+            }
+            baza.Zapisz(plik);
+            Status = komunikat;
+        }
+        return ok;
+    }
+
     private Pakiet? Otworz(string packageFile)
     {
         var pakiet = _serwer is null ? null : Pakiet.Wczytaj(packageFile);
         if (pakiet is null)
             Status = "Nie mozna odczytac pakietu albo nie ustawiono serwera.";
         return pakiet;
-    }
-
-    /// <summary>Plik bazy; null (i komunikat), gdy bazy nie ma na serwerze.</summary>
-    private string? PlikBazy(string nazwa)
-    {
-        var plik = Path.Combine(_serwer!, nazwa + RozszerzenieBazy);
-        if (File.Exists(plik))
-            return plik;
-        Status = $"Baza {nazwa} nie istnieje.";
-        return null;
     }
 
     private Dictionary<string, string> Dystrybucja()

@@ -143,10 +143,8 @@ internal sealed partial class Silnik
     private static Tokeny Wybierz(Tokeny t, Tabela tabela, Match m, Dictionary<string, object?> parametry, out int ile)
     {
         var kolumny = Lista(m.Groups["kol"].Value).Select(n => Indeks(tabela, n)).ToList();
-        var warunek = Indeks(tabela, m.Groups["c"].Value);
-        var wartosc = m.Groups["p"].Success ? Parametr(parametry, m.Groups["p"].Value) : Literal(tabela.Kolumny[warunek], m.Groups["lit"].Value);
         var limit = m.Groups["top"].Success ? int.Parse(m.Groups["top"].Value) : int.MaxValue;
-        var wiersze = tabela.Wiersze.Where(w => Rowne(w[warunek], wartosc)).Take(limit).ToList();
+        var wiersze = Pasujace(tabela, m, parametry).Take(limit).ToList();
         var wybrane = kolumny.Select(i => tabela.Kolumny[i]).ToList();
         t.Kolumny(wybrane);
         foreach (var w in wiersze)
@@ -178,13 +176,19 @@ internal sealed partial class Silnik
     private static int ZmienWiersze(Tabela tabela, Match m, Dictionary<string, object?> parametry)
     {
         var zmiany = Lista(m.Groups["set"].Value).Select(s => s.Split('=', 2)).Select(s => (Indeks(tabela, s[0].Trim()), s[1].Trim())).ToList();
-        var warunek = Indeks(tabela, m.Groups["c"].Value);
-        var wartosc = Parametr(parametry, m.Groups["p"].Value);
-        var wiersze = tabela.Wiersze.Where(w => Rowne(w[warunek], wartosc)).ToList();
+        var wiersze = Pasujace(tabela, m, parametry).ToList();
         foreach (var w in wiersze)
             foreach (var (i, wyrazenie) in zmiany)
                 w[i] = Wartosc(wyrazenie, parametry);
         return wiersze.Count;
+    }
+
+    /// <summary>Wiersze spelniajace warunek WHERE kolumna = @parametr albo kolumna = 'literal'.</summary>
+    private static IEnumerable<object?[]> Pasujace(Tabela tabela, Match m, Dictionary<string, object?> parametry)
+    {
+        var warunek = Indeks(tabela, m.Groups["c"].Value);
+        var wartosc = m.Groups["p"].Success ? Parametr(parametry, m.Groups["p"].Value) : Literal(tabela.Kolumny[warunek], m.Groups["lit"].Value);
+        return tabela.Wiersze.Where(w => Rowne(w[warunek], wartosc));
     }
 
     private static Tokeny WybierzWyrazenia(Tokeny t, List<string> wyrazenia)

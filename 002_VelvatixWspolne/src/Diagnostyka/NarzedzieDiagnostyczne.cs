@@ -16,7 +16,6 @@ public static class NarzedzieDiagnostyczne
     {
         var log = new StringBuilder();
         var md = new StringBuilder($"# Diagnostyka: {VelvatixKontekst.Aplikacja.NazwaProduktuDiagnostyki}\n\n");
-        var sekcji = 0;
 
         void Sekcja(string tytul, string nazwa, Func<string> zbierz)
         {
@@ -25,13 +24,12 @@ public static class NarzedzieDiagnostyczne
             postep?.Invoke(komunikat);
             var tekst = ZbieraczInformacji.Bezpiecznie(nazwa, zbierz);
             md.Append($"## {tytul}\n\n```\n{tekst.TrimEnd()}\n```\n\n");
-            sekcji++;
         }
 
         Sekcja("Komputer", "system", ZbieraczInformacji.System_);
         Sekcja("Serwer SQL", "sql", () => ZbieraczInformacji.Sql(polaczenie));
 
-        log.AppendLine($"{DateTime.Now:HH:mm:ss} Zakonczono, sekcji: {sekcji}");
+        log.AppendLine($"{DateTime.Now:HH:mm:ss} Zakonczono");
         return (md.ToString(), log.ToString());
     }
 }
