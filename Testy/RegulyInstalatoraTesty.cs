@@ -8,13 +8,17 @@ namespace Testy;
 public class RegulyInstalatoraTesty
 {
     [Fact]
-    public void Parametry_PowtorzoneBazyPierwszaWartoscTakBezWzgleduNaWielkoscLiter()
+    public void Parametry_PowtorzoneBazyPierwszaWartoscTakBezWzgleduNaWielkoscLiterIOdstepy()
     {
         var p = DeployParametersParser.Parse("Serwer=A", "Serwer=B", "UwierzytelnianieWindows=TAK", "BazaDanych=F1", "", "BazaDanych= ", "BazaDanych=F2", "smieci");
         Assert.Equal("A", p.SqlServer);
         Assert.True(p.WindowsAuthentication);
         Assert.Equal(new[] { "F1", "F2" }, p.Databases);
         Assert.Null(DeployParametersParser.Parse("Serwer=A").Databases);
+
+        var zOdstepami = DeployParametersParser.Parse("UwierzytelnianieWindows = Tak", "BazaDanych = F1");
+        Assert.True(zOdstepami.WindowsAuthentication);
+        Assert.Equal(new[] { "F1" }, zOdstepami.Databases);
     }
 
     private static InstallationConfig Wczytaj(string xml)
@@ -41,6 +45,18 @@ public class RegulyInstalatoraTesty
         Assert.True(cfg.HasAssemblyInfo);
         Assert.Equal("p.pakiet", cfg.PackagePath);
         Assert.Throws<FormatException>(() => Wczytaj("<K><Alfa>tak</Alfa></K>"));
+    }
+
+    [Fact]
+    public void Konfiguracja_PonowneWczytanieLicencjiILogo()
+    {
+        var cfg = Wczytaj("<K/>");
+        cfg.LicencePath = "konfiguracja.cfg";
+        cfg.LogoPath = "ikona.ico";
+        cfg.LoadLicenceFile();
+        cfg.LoadLogoFile();
+        Assert.Contains("<Pakiet>Przyklad.pakiet</Pakiet>", cfg.LicenceText);
+        Assert.NotNull(cfg.Logo);
     }
 
     [Fact]
@@ -79,5 +95,13 @@ public class RegulyInstalatoraTesty
         Assert.True(new LauncherSupport(Product.Nexo).IsProductInstalled());
         Assert.EndsWith(@"ZenleZa\nexo\InsLauncher.exe", new LauncherSupport(Product.Nexo).GetInsLauncherFullPath());
         Assert.False(new LauncherSupport(Product.Navireo).IsProductInstalled());
+    }
+
+    [Fact]
+    public async Task Skrot_NazwaNiedozwolonaWPlikach_NieUtworzonyBezZawieszenia()
+    {
+        var skroty = new[] { new ShortcutCfg("Zly?Raport", null, createOnDesktop: true, createInStartMenu: false) };
+        var wynik = await Task.Run(() => new LauncherSupport(Product.Nexo).CreateShortcuts(skroty, "Przyklad")).WaitAsync(TimeSpan.FromSeconds(60), TestContext.Current.CancellationToken);
+        Assert.DoesNotContain("utworzony", wynik);
     }
 }

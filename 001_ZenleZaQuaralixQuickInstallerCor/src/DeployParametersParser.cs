@@ -9,9 +9,10 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
     {
         /// <summary>
         /// Matches "name = value". The name is word characters at line start and may be empty. The
-        /// value is everything after the first '=' and is not trimmed, so "Serwer = X" yields " X".
+        /// value is everything after the first '=' and the whitespace that follows it, so
+        /// "Serwer = X" yields "X".
         /// </summary>
-        private const string ParamValueRegex = @"^(?<param>\w*)\s*=(?<value>.*)";
+        private const string ParamValueRegex = @"^(?<param>\w*)\s*=\s*(?<value>.*)";
 
         internal static DeployParameters Parse(params string[] paramLines)
         {

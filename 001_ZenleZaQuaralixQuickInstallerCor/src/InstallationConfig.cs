@@ -319,12 +319,12 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 
 		public void LoadLicenceFile()
 		{
-			LoadLicenceText(this.LicencePath);
+			LoadLicenceFile(this.LicencePath);
 		}
 
 		public void LoadLogoFile()
 		{
-			LoadBitmapImage(this.LogoPath);
+			LoadLogoFile(this.LogoPath);
 		}
 
 		#region Private Methods
@@ -337,7 +337,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 		{
 			if (Payload.HasItem(plik))
 			{
-				var stream = Payload.GetItemStream(plik);
+				using var stream = Payload.GetItemStream(plik);
 
 				if (stream != null)
 				{

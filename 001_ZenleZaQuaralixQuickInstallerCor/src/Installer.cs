@@ -51,38 +51,43 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 			bool ok;
 			var launcherSupport = new LauncherSupport(this._konfiguracja.DetermineProduct());
 
-			if (_uninstallMode)
+			try
 			{
-				ok = this._adapter.Undeploy(pakiet, selectedDatabases, removeFromDistributionDatabase);
-				// Shortcuts are handled only after a successful undeploy, and only entries with at
-				// least one target selected are passed on.
-				if (ok && shortcutsToCreateOrRemove != null)
+				if (_uninstallMode)
 				{
-					if (shortcutsToCreateOrRemove.Any(skrot => skrot.CreateOnDesktop || skrot.CreateInStartMenu))
+					ok = this._adapter.Undeploy(pakiet, selectedDatabases, removeFromDistributionDatabase);
+					// Shortcuts are handled only after a successful undeploy, and only entries with at
+					// least one target selected are passed on.
+					if (ok && shortcutsToCreateOrRemove != null)
 					{
-						// The package file name without its extension names the icon folder under
-						// common application data.
-						string wynikSkrotow = launcherSupport.RemoveShortcuts(shortcutsToCreateOrRemove.Where(skrot => skrot.CreateOnDesktop || skrot.CreateInStartMenu), System.IO.Path.GetFileNameWithoutExtension(this._konfiguracja.PackagePath));
-						OnInfo(wynikSkrotow);
+						if (shortcutsToCreateOrRemove.Any(skrot => skrot.CreateOnDesktop || skrot.CreateInStartMenu))
+						{
+							// The package file name without its extension names the icon folder under
+							// common application data.
+							string wynikSkrotow = launcherSupport.RemoveShortcuts(shortcutsToCreateOrRemove.Where(skrot => skrot.CreateOnDesktop || skrot.CreateInStartMenu), System.IO.Path.GetFileNameWithoutExtension(this._konfiguracja.PackagePath));
+							OnInfo(wynikSkrotow);
+						}
+					}
+				}
+				else
+				{
+					ok = this._adapter.Deploy(pakiet, selectedDatabases);
+					// Shortcuts are created only after a successful deploy, and only for entries with
+					// at least one target selected.
+					if (ok && shortcutsToCreateOrRemove != null)
+					{
+						if (shortcutsToCreateOrRemove.Any(skrot => skrot.CreateOnDesktop || skrot.CreateInStartMenu))
+						{
+							string wynikSkrotow = launcherSupport.CreateShortcuts(shortcutsToCreateOrRemove.Where(skrot => skrot.CreateOnDesktop || skrot.CreateInStartMenu), System.IO.Path.GetFileNameWithoutExtension(this._konfiguracja.PackagePath));
+							OnInfo(wynikSkrotow);
+						}
 					}
 				}
 			}
-			else
+			finally
 			{
-				ok = this._adapter.Deploy(pakiet, selectedDatabases);
-				// Shortcuts are created only after a successful deploy, and only for entries with
-				// at least one target selected.
-				if (ok && shortcutsToCreateOrRemove != null)
-				{
-					if (shortcutsToCreateOrRemove.Any(skrot => skrot.CreateOnDesktop || skrot.CreateInStartMenu))
-					{
-						string wynikSkrotow = launcherSupport.CreateShortcuts(shortcutsToCreateOrRemove.Where(skrot => skrot.CreateOnDesktop || skrot.CreateInStartMenu), System.IO.Path.GetFileNameWithoutExtension(this._konfiguracja.PackagePath));
-						OnInfo(wynikSkrotow);
-					}
-				}
+				this._adapter.DeployerStatusChanged -= Accessor_DeployerStatusChanged;
 			}
-
-			this._adapter.DeployerStatusChanged -= Accessor_DeployerStatusChanged;
 
 			// Sent after any shortcut results, so this is the last message Info reports.
 			if (ok)

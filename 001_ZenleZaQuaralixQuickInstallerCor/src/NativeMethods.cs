@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace ZenleZa.Quaralix.QuickInstallerCore;
@@ -17,4 +18,7 @@ internal static class NativeMethods
 
     [DllImport("Kernel32.dll")]
     public static extern bool FreeConsole();
+
+    [DllImport("gdi32.dll")]
+    public static extern bool DeleteObject(IntPtr hObject);
 }

@@ -120,21 +120,23 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 
         /// <summary>
         /// The handler is attached only for the length of the call, so status changes reach
-        /// DeployerStatusChanged. If the call throws, the detach is skipped and the handler stays
-        /// attached.
+        /// DeployerStatusChanged. It is detached also when the call throws.
         /// </summary>
         internal bool Deploy(string packageFilePath, IEnumerable<string> selectedDatabases)
         {
             var notifyPropertyChanged = (INotifyPropertyChanged)Deployer;
             notifyPropertyChanged.PropertyChanged += Deployer_PropertyChanged;
 
-            // InvokeMember wraps an exception from the deployer in TargetInvocationException. The
-            // cast requires the method to return bool.
-            var result = (bool)TypeDeployer.InvokeMember("Deploy", BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod, null, Deployer, new object[] { packageFilePath, selectedDatabases });
-
-            notifyPropertyChanged.PropertyChanged -= Deployer_PropertyChanged;
-
-            return result;
+            try
+            {
+                // InvokeMember wraps an exception from the deployer in TargetInvocationException.
+                // The cast requires the method to return bool.
+                return (bool)TypeDeployer.InvokeMember("Deploy", BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod, null, Deployer, new object[] { packageFilePath, selectedDatabases });
+            }
+            finally
+            {
+                notifyPropertyChanged.PropertyChanged -= Deployer_PropertyChanged;
+            }
         }
 
         /// <summary>
@@ -204,11 +206,14 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
             var notifyPropertyChanged = (INotifyPropertyChanged)Deployer;
             notifyPropertyChanged.PropertyChanged += Deployer_PropertyChanged;
 
-            var result = (bool)TypeDeployer.InvokeMember("Undeploy", BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod, null, Deployer, new object[] { packageFilePath, selectedDatabases, removeFromDistributionDatabase });
-
-            notifyPropertyChanged.PropertyChanged -= Deployer_PropertyChanged;
-
-            return result;
+            try
+            {
+                return (bool)TypeDeployer.InvokeMember("Undeploy", BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod, null, Deployer, new object[] { packageFilePath, selectedDatabases, removeFromDistributionDatabase });
+            }
+            finally
+            {
+                notifyPropertyChanged.PropertyChanged -= Deployer_PropertyChanged;
+            }
         }
 
         private void Deployer_PropertyChanged(object sender, PropertyChangedEventArgs e)

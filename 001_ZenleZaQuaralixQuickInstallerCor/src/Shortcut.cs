@@ -19,9 +19,9 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
         public static bool CreateDesktopShortcut(string name, string description, string target, string iconPath, int icon, params string[] args)
         {
             var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-            // A link with this name, target and arguments counts as success, so no duplicate is
-            // made. A same-named link with a different target leads CreateShortcut to a numbered
-            // name.
+            // A link with this name, or a numbered one, with this target and arguments counts as
+            // success, so no duplicate is made. A same-named link with a different target leads
+            // CreateShortcut to a numbered name.
             if (ShortcutExists(desktop, name, target, args))
             {
                 return true;
@@ -50,36 +50,42 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
         }
 
         /// <summary>
-        /// Checks only the file named exactly name plus ".lnk". The target and the space-joined
+        /// Checks the file named name plus ".lnk" and then the numbered names that
+        /// GetLinkUniqueFilename gives, up to the first one missing. The target and the space-joined
         /// arguments must both match, ignoring case. Any COM or load failure counts as absent, and
         /// values longer than 1024 characters are cut off.
         /// </summary>
         private static bool ShortcutExists(string path, string name, string target, string[] args)
         {
-            var link = Path.Combine(path, name + extLink);
-            if (!File.Exists(link))
+            for (UInt32 cnt = 0; ; ++cnt)
             {
-                return false;
-            }
+                var link = Path.Combine(path, string.Join(string.Empty, name, cnt == 0 ? string.Empty : $" ({cnt})", extLink));
+                if (!File.Exists(link))
+                {
+                    return false;
+                }
 
-            var arguments = args != null && args.Length > 0 ? string.Join(" ", args) : string.Empty;
+                var arguments = args != null && args.Length > 0 ? string.Join(" ", args) : string.Empty;
 
-            var fPath = new StringBuilder(1024);
-            var iconLocation = new StringBuilder(1024);
-            try
-            {
-                var sl = new ShellLink() as IShellLink;
-                var pf = sl as IPersistFile;
-                pf.Load(link, 0);
+                var fPath = new StringBuilder(1024);
+                var iconLocation = new StringBuilder(1024);
+                try
+                {
+                    var sl = new ShellLink() as IShellLink;
+                    var pf = sl as IPersistFile;
+                    pf.Load(link, 0);
 
-                var findData = new WIN32_FIND_DATAW();
-                sl.GetPath(fPath, fPath.Capacity, out findData, 0);
-                sl.GetArguments(iconLocation, iconLocation.Capacity);
-                return string.Equals(target, fPath.ToString(), StringComparison.OrdinalIgnoreCase) && string.Equals(arguments, iconLocation.ToString(), StringComparison.OrdinalIgnoreCase);
-            }
-            catch
-            {
-                return false;
+                    var findData = new WIN32_FIND_DATAW();
+                    sl.GetPath(fPath, fPath.Capacity, out findData, 0);
+                    sl.GetArguments(iconLocation, iconLocation.Capacity);
+                    if (string.Equals(target, fPath.ToString(), StringComparison.OrdinalIgnoreCase) && string.Equals(arguments, iconLocation.ToString(), StringComparison.OrdinalIgnoreCase))
+                    {
+                        return true;
+                    }
+                }
+                catch
+                {
+                }
             }
         }
 
@@ -141,8 +147,9 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 
         /// <summary>
         /// Reserves a name by creating an empty file with CreateNew, so a concurrent writer cannot
-        /// take it. Tries "App.lnk", then "App (1).lnk", "App (2).lnk", and so on. A failed create
-        /// moves on to the next number.
+        /// take it. Tries "App.lnk", then "App (1).lnk", "App (2).lnk", and so on. A create
+        /// that another writer won moves on to the next number; any other failure, e.g. a name with
+        /// a character not allowed in file names, is thrown.
         /// </summary>
         private static string GetLinkUniqueFilename(string baseName, string path)
         {
@@ -167,7 +174,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 
                         break;
                     }
-                    catch
+                    catch (IOException) when (File.Exists(filenamePath))
                     {
                     }
                 }

@@ -104,9 +104,14 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
                 if (_nexoIcon is null)
                 {
                     // Converts the embedded icon through a GDI bitmap handle into a WPF
-                    // ImageSource. The result is cached, so the conversion runs once per instance.
-                    var ptr = Resources.NexoIcon.ToBitmap().GetHbitmap();
-                    _nexoIcon = Imaging.CreateBitmapSourceFromHBitmap(ptr, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    // ImageSource. The result is cached, so the conversion runs once per instance;
+                    // the handle and the bitmap are released right after it.
+                    using (var bitmap = Resources.NexoIcon.ToBitmap())
+                    {
+                        var ptr = bitmap.GetHbitmap();
+                        _nexoIcon = Imaging.CreateBitmapSourceFromHBitmap(ptr, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        NativeMethods.DeleteObject(ptr);
+                    }
                 }
                 return _nexoIcon;
             }

@@ -184,8 +184,8 @@ public static class ZbieraczInformacji
         using var reader = new EventLogReader(zapytanie);
         var licznik = 0;
         // Only entries that match are counted toward the cap of 40. Non-matching entries are read
-        // through to the end of the log.
-        for (var rec = reader.ReadEvent(); rec != null && licznik < 40; rec = reader.ReadEvent())
+        // through to the end of the log; once the cap is reached no further entry is read.
+        for (var rec = reader.ReadEvent(); rec != null; rec = licznik < 40 ? reader.ReadEvent() : null)
         {
             using (rec)
             {

@@ -124,8 +124,8 @@ public static class BibliotekiNexo
                     dh($"Biblioteki nexo {wersja}: kopia rozni sie od {zrodlo} ({string.Join("; ", roznice.Take(5))}) - kopiowanie od nowa");
                     try
                     {
-                        // Skopiuj throws before touching the current copy or restores nothing it
-                        // moved, so the catch below can keep using the current copy.
+                        // Skopiuj throws before touching the current copy or after putting it back,
+                        // so the catch below can keep using the current copy.
                         Skopiuj(zrodlo!, katalogWersji, wersja);
                         jest = true;
                         Zrodlo = zrodlo;
@@ -415,8 +415,18 @@ public static class BibliotekiNexo
             }
         }
 
-        // Between the two moves the target name briefly does not exist.
-        Directory.Move(roboczy, cel);
+        // Between the two moves the target name briefly does not exist. If the second move fails,
+        // the current copy is put back in its place.
+        try
+        {
+            Directory.Move(roboczy, cel);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            if (Directory.Exists(stara))
+                Directory.Move(stara, cel);
+            throw;
+        }
         if (Directory.Exists(stara))
         {
             try { Directory.Delete(stara, true); }
