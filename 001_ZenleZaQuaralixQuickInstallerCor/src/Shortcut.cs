@@ -57,6 +57,8 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
         /// </summary>
         private static bool ShortcutExists(string path, string name, string target, string[] args)
         {
+            var arguments = args != null && args.Length > 0 ? string.Join(" ", args) : string.Empty;
+
             for (UInt32 cnt = 0; ; ++cnt)
             {
                 var link = Path.Combine(path, string.Join(string.Empty, name, cnt == 0 ? string.Empty : $" ({cnt})", extLink));
@@ -64,8 +66,6 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
                 {
                     return false;
                 }
-
-                var arguments = args != null && args.Length > 0 ? string.Join(" ", args) : string.Empty;
 
                 var fPath = new StringBuilder(1024);
                 var iconLocation = new StringBuilder(1024);
