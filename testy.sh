@@ -8,7 +8,7 @@ export WINEPREFIX=$OUT/wineprefix WINEDEBUG=-all WINEDLLOVERRIDES="winemenubuild
 WINE=/usr/lib/wine/wine64
 
 zle() { echo "0 passed, 1 failed"; exit 1; }
-for projekt in Testy/Testy.csproj 001_ZenleZaQuaralixQuickInstallerCor/QuickInstallerCore.csproj; do
+for projekt in Testy/Testy.csproj ZenleZa.Quaralix.QuickInstallerCore/QuickInstallerCore.csproj; do
     dotnet publish $projekt -c Release -o "$OUT/testy" -v q -nologo || zle
 done
 
