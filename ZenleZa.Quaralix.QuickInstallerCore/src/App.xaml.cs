@@ -113,9 +113,9 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 
         private static void AttachOrAllocConsole()
         {
-            // -1 attaches to the parent process's console. When there is none, for example when
+            // Attaches to the parent process's console. When there is none, for example when
             // started from Explorer, a new console is allocated.
-            if (!NativeMethods.AttachConsole(-1))
+            if (!NativeMethods.AttachConsole(NativeMethods.ATTACH_PARENT_PROCESS))
             {
                 NativeMethods.AllocConsole();
             }

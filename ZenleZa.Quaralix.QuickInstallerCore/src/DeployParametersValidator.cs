@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace ZenleZa.Quaralix.QuickInstallerCore
 {
     public static class DeployParametersValidator
@@ -31,7 +29,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
                 return false;
             }
 
-            if(deployParameters.Databases==null || deployParameters.Databases.Count() == 0)
+            if(deployParameters.Databases==null || deployParameters.Databases.Count == 0)
             {
                 errorMessage = "Parametry nie zawierają nazw baz danych, w których ma zostać zainstalowany pakiet";
                 return false;

@@ -362,9 +362,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 		{
 			if (Payload.HasItem(newLicenceFile))
 			{
-				var licenceText = LoadLicenceText(newLicenceFile);
-
-				this.LicenceText = licenceText;
+				this.LicenceText = LoadLicenceText(newLicenceFile);
 			}
 		}
 
@@ -373,9 +371,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 		{
 			if (Payload.HasItem(newLogoFile))
 			{
-				var logoImage = LoadBitmapImage(newLogoFile);
-
-				this.Logo = logoImage;
+				this.Logo = LoadBitmapImage(newLogoFile);
 			}
 		}
 		#endregion

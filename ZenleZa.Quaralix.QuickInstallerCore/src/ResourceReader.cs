@@ -33,8 +33,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
             var expectedName = GetExpectedResourceName(name);
             // Looks only in the assembly holding this code. A missing resource yields null from
             // the runtime, which is turned into an exception carrying the unprefixed name.
-            var fileStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(expectedName) ?? throw new QuickInstallerException($"Nie znaleziono zasobu o nazwie '{name}'.");
-            return fileStream;
+            return Assembly.GetExecutingAssembly().GetManifestResourceStream(expectedName) ?? throw new QuickInstallerException($"Nie znaleziono zasobu o nazwie '{name}'.");
         }
 
         /// <summary>

@@ -26,16 +26,13 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 			installer.Info += OnInstallerInfo_ConsoleOnly;
 
 
-            var packageFilesVersionsAndShortcuts = installer.GetPackageInfo();
-
-			string wersjaPakietu = packageFilesVersionsAndShortcuts.Wersja;
-            string[] skrotyPakietu = packageFilesVersionsAndShortcuts.Skroty;
+            var (wersjaPakietu, skrotyPakietu) = installer.GetPackageInfo();
 
             // "ERROR" marks a failed package read. In that case nothing is deployed and only the
             // handler is detached.
-            if (wersjaPakietu != "ERROR")
+            if (wersjaPakietu != Installer.GetPackageInfoErrorString)
 			{
-                // Pozyskiwanie danych onfiguracyjnych skrótu
+                // Pozyskiwanie danych konfiguracyjnych skrótu
 				IEnumerable<ShortcutCfg> skroty = GetShortcutCfgs(skrotyPakietu, cfg);
 
 				installer.SetDeployParameters(deployParams);
