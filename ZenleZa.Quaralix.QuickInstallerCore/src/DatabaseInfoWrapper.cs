@@ -8,13 +8,13 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 	/// </summary>
 	public class DatabaseInfoWrapper : INotifyPropertyChanged
 	{
-		public DatabaseInfoWrapper(string name, bool hasPackage, bool hasPackageInDifferentVersion, string packageVersion, bool hasRequiredPacakges, System.Version version, bool uninstallMode)
+		public DatabaseInfoWrapper(string name, bool hasPackage, bool hasPackageInDifferentVersion, string packageVersion, bool hasRequiredPackages, System.Version version, bool uninstallMode)
 		{
 			Name = name;
 			this.HasPackage = hasPackage;
 			this.HasPackageInDifferentVersion = hasPackageInDifferentVersion;
 			this.PackageVersion = packageVersion;
-			this.HasRequiredPackage = hasRequiredPacakges;
+			this.HasRequiredPackage = hasRequiredPackages;
 			this.Version = version;
 
 			// In uninstall mode only databases holding this package are selectable. For install, a
@@ -23,12 +23,12 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 			{	
 				// Sets the backing field rather than IsChecked, so no change notification is
 				// raised during construction.
-				this._isChecked = this.IsEnabled =  this.HasPackage ? true : false; 
+				this._isChecked = this.IsEnabled = this.HasPackage;
 				this.Description = this.HasPackage ? string.Empty : this.HasPackageInDifferentVersion ? string.Format(Resources.TekstZawieraRozwiazanieWWersji, this.PackageVersion) : Resources.TekstNieZawieraRozwiazania;
 			}
 			else
 			{
-				this._isChecked = this.IsEnabled = this.HasRequiredPackage ? true : false;
+				this._isChecked = this.IsEnabled = this.HasRequiredPackage;
 				this.Description = this.HasPackage ? Resources.TekstZawieraRozwiazanie : this.HasPackageInDifferentVersion ? string.Format(Resources.TekstZawieraRozwiazanieWWersji, this.PackageVersion) : this.HasRequiredPackage ? string.Empty : Resources.TekstNieZawieraWymaganychPakietow;
 			}
 		}

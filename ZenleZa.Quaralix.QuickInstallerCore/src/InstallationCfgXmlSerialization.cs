@@ -89,12 +89,12 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 					}
 					else if (reader.Name == XmlElementNames.AssemblyInfo)
 					{
-						using (var assemblyInfoReder = reader.ReadSubtree())
+						using (var assemblyInfoReader = reader.ReadSubtree())
 						{
 							var ser = new XmlSerializer(typeof(Xml.AssemblyInfo), new XmlRootAttribute(XmlElementNames.AssemblyInfo));
 							// Keeps the current AssemblyInfo if deserialization yields any other
 							// type.
-							if (ser.Deserialize(assemblyInfoReder) is Xml.AssemblyInfo assemblyInfo)
+							if (ser.Deserialize(assemblyInfoReader) is Xml.AssemblyInfo assemblyInfo)
 							{
 								cfg.AssemblyInfo = assemblyInfo;
 							}

@@ -44,7 +44,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 
 			// The status handler is attached only for this operation, so deployer messages reach
 			// Info while it runs.
-			this._adapter.DeployerStatusChanged += Accessor_DeployerStatusChanged;
+			this._adapter.DeployerStatusChanged += Adapter_DeployerStatusChanged;
 
 			var pakiet = TemporaryPayload.GetItem(this._konfiguracja.PackagePath);
 
@@ -86,7 +86,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 			}
 			finally
 			{
-				this._adapter.DeployerStatusChanged -= Accessor_DeployerStatusChanged;
+				this._adapter.DeployerStatusChanged -= Adapter_DeployerStatusChanged;
 			}
 
 			// Sent after any shortcut results, so this is the last message Info reports.
@@ -106,9 +106,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 		{
 			var pakiet = TemporaryPayload.GetItem(this._konfiguracja.PackagePath);
 
-			var packageInfo = this._adapter.GetPackageInfo(pakiet);
-
-			return packageInfo;
+			return this._adapter.GetPackageInfo(pakiet);
 		}
 
 		/// <summary>
@@ -117,27 +115,27 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 		/// </summary>
 		internal void SetDeployParameters(DeployParameters deployParameters)
 		{
-			this._adapter.DeployerStatusChanged += Accessor_DeployerStatusChanged;
+			this._adapter.DeployerStatusChanged += Adapter_DeployerStatusChanged;
 
 			this._adapter.SetServerConnectionParameters(deployParameters);
 
-			this._adapter.DeployerStatusChanged -= Accessor_DeployerStatusChanged;
+			this._adapter.DeployerStatusChanged -= Adapter_DeployerStatusChanged;
 		}
 
 		internal IEnumerable<DatabaseInfoWrapper> WczytajBazy()
 		{
 			var pakiet = TemporaryPayload.GetItem(this._konfiguracja.PackagePath);
 
-			this._adapter.DeployerStatusChanged += Accessor_DeployerStatusChanged;
+			this._adapter.DeployerStatusChanged += Adapter_DeployerStatusChanged;
 
 			var databases = this._adapter.TryGetDatabaseInfos(pakiet);
 
-			this._adapter.DeployerStatusChanged -= Accessor_DeployerStatusChanged;
+			this._adapter.DeployerStatusChanged -= Adapter_DeployerStatusChanged;
 
 			return databases;
 		}
 
-		private void Accessor_DeployerStatusChanged(object sender, MessageEventArgs e)
+		private void Adapter_DeployerStatusChanged(object sender, MessageEventArgs e)
 		{
 			OnInfo(e.Message);
 		}

@@ -165,9 +165,9 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 			const long maxDirLen = 2048;
 			long dirLen = maxDirLen;
 			var path = new StringBuilder((int)dirLen);
-			var componentISState = Msi.MsiGetComponentPath(productCode.ToString(), componentCode, path, ref dirLen);
+			var componentState = Msi.MsiGetComponentPath(productCode.ToString(), componentCode, path, ref dirLen);
 			// Any other component state yields null, which callers treat as not installed.
-			if ((long)Msi.MSI_INSTALLSTATE.INSTALLSTATE_LOCAL == componentISState)
+			if ((long)Msi.MSI_INSTALLSTATE.INSTALLSTATE_LOCAL == componentState)
 			{
 				// GetDirectoryName strips the file name from the returned component path.
 				return Path.GetDirectoryName(path.ToString());
@@ -182,7 +182,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
         {
             var installPath = GetInstallPath(componentCode);
 
-            if (!string.IsNullOrEmpty(installPath) && System.IO.Directory.Exists(installPath))
+            if (!string.IsNullOrEmpty(installPath) && Directory.Exists(installPath))
                 return true;
 
             return false;

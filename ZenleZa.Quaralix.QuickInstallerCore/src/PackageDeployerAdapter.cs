@@ -144,7 +144,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
         /// path. Being static, it does not create the deployer instance and raises no status
         /// events.
         /// </summary>
-        internal (string ProjectName, string[] RequiredPackages) GetPackageInfo(string packageFilePath)
+        internal (string Wersja, string[] Skroty) GetPackageInfo(string packageFilePath)
         {
             var packagePath = TemporaryPayload.GetItem(packageFilePath);
             var result = (Tuple<string, string[]>)PackageDeployer.GetType("PackageDeployer.Deployer").InvokeMember("GetPackageInfo", BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, new object[] { packagePath });
@@ -268,8 +268,8 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
         }
 
         /// <summary>
-        /// Expected form "name;isInstalled;isEligible;solution;isSolutionInstalled;version", e.g.
-        /// "DB1;True;False;;False;1.2". Split never yields null, so an empty solution name passes.
+        /// Expected form "name;hasPackage;hasPackageInDifferentVersion;packageVersion;hasRequiredPackages;version",
+        /// e.g. "DB1;True;False;;False;1.2". Split never yields null, so an empty package version passes.
         /// bool.TryParse ignores case. Version needs at least two parts, so "1" is rejected.
         /// </summary>
         private DatabaseInfoWrapper ParseDatabase(string databaseInfo)
@@ -286,18 +286,18 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
             }
 
             if (string.IsNullOrEmpty(parts[0]) ||
-                !bool.TryParse(parts[1], out var isInstalled) ||
-                !bool.TryParse(parts[2], out var isEligible) ||
-                parts[3] == null || // parts[3] to nazwa rozwiązania
-                !bool.TryParse(parts[4], out var isSolutionInstalled) ||
+                !bool.TryParse(parts[1], out var hasPackage) ||
+                !bool.TryParse(parts[2], out var hasPackageInDifferentVersion) ||
+                parts[3] == null || // parts[3] to wersja pakietu zawartego w bazie
+                !bool.TryParse(parts[4], out var hasRequiredPackages) ||
                 !Version.TryParse(parts[5], out var distributionDatabaseVersion))
             {
                 return null;
             }
 
             // The wrapper captures the uninstall mode current at parse time.
-            return new DatabaseInfoWrapper(parts[0], isInstalled, isEligible, parts[3],
-                    isSolutionInstalled, distributionDatabaseVersion, _uninstallMode);
+            return new DatabaseInfoWrapper(parts[0], hasPackage, hasPackageInDifferentVersion, parts[3],
+                    hasRequiredPackages, distributionDatabaseVersion, _uninstallMode);
         }
 
         #endregion Methods

@@ -13,7 +13,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
         internal string Name { get; set; }
 
         /// <summary>
-        /// Pobiera kod komponentu programu consola.exe.
+        /// Pobiera kod komponentu programu InsLauncher.exe.
         /// </summary>
         internal string ComponentCode { get; set; }
 

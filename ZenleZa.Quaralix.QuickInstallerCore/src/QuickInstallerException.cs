@@ -3,7 +3,7 @@ using System;
 namespace ZenleZa.Quaralix.QuickInstallerCore
 {
     /// <summary>
-    /// Wyjątek czynnościu przy tworzeniu obejścia.
+    /// Wyjątek QuickInstallera.
     /// </summary>
     public class QuickInstallerException : Exception
     {

@@ -68,7 +68,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
                 }
 
                 var fPath = new StringBuilder(1024);
-                var iconLocation = new StringBuilder(1024);
+                var linkArguments = new StringBuilder(1024);
                 try
                 {
                     var sl = new ShellLink() as IShellLink;
@@ -77,8 +77,8 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 
                     var findData = new WIN32_FIND_DATAW();
                     sl.GetPath(fPath, fPath.Capacity, out findData, 0);
-                    sl.GetArguments(iconLocation, iconLocation.Capacity);
-                    if (string.Equals(target, fPath.ToString(), StringComparison.OrdinalIgnoreCase) && string.Equals(arguments, iconLocation.ToString(), StringComparison.OrdinalIgnoreCase))
+                    sl.GetArguments(linkArguments, linkArguments.Capacity);
+                    if (string.Equals(target, fPath.ToString(), StringComparison.OrdinalIgnoreCase) && string.Equals(arguments, linkArguments.ToString(), StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }
@@ -219,7 +219,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
             foreach (var filePath in foundShortcuts)
             {
                 var fPath = new StringBuilder(1024);
-                var iconLocation = new StringBuilder(1024);
+                var linkArguments = new StringBuilder(1024);
 
                 try
                 {
@@ -229,9 +229,9 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
 
                     var findData = new WIN32_FIND_DATAW();
                     sl.GetPath(fPath, fPath.Capacity, out findData, 0);
-                    sl.GetArguments(iconLocation, iconLocation.Capacity);
+                    sl.GetArguments(linkArguments, linkArguments.Capacity);
 
-                    if (string.Compare(target, fPath.ToString(), true) == 0 && iconLocation.ToString().ToLower().Contains(arg.ToLower()))
+                    if (string.Compare(target, fPath.ToString(), true) == 0 && linkArguments.ToString().ToLower().Contains(arg.ToLower()))
                     {
                         File.Delete(filePath);
                     }
