@@ -52,13 +52,13 @@ public static class PakietDiagnostyczny
         var pliki = new List<(string Nazwa, byte[] Dane)>(dodatkowe);
 
         postep?.Invoke("Identyfikacja i stan programu...");
-        WKontekst("00_identyfikacja_i_aplikacja.txt", ZbieraczInformacji.Bezpiecznie("aplikacja", () => Identyfikacja(polaczenie)));
+        DodajTekst("00_identyfikacja_i_aplikacja.txt", ZbieraczInformacji.Bezpiecznie("aplikacja", () => Identyfikacja(polaczenie)));
 
         postep?.Invoke("Informacje o komputerze...");
-        WKontekst("01_komputer.txt", ZbieraczInformacji.Bezpiecznie("system", ZbieraczInformacji.System_));
+        DodajTekst("01_komputer.txt", ZbieraczInformacji.Bezpiecznie("system", ZbieraczInformacji.System_));
 
         postep?.Invoke("Informacje o serwerze SQL...");
-        WKontekst("02_serwer_sql.txt", ZbieraczInformacji.Bezpiecznie("sql",
+        DodajTekst("02_serwer_sql.txt", ZbieraczInformacji.Bezpiecznie("sql",
             () => polaczenie == null ? "Brak konfiguracji polaczenia." : ZbieraczInformacji.Sql(polaczenie)));
 
         postep?.Invoke("Pelna diagnostyka komputera i serwera SQL (moze potrwac do kilku minut)...");
@@ -67,18 +67,18 @@ public static class PakietDiagnostyczny
         {
             var (md, log) = polaczenie != null
                 ? NarzedzieDiagnostyczne.UruchomBezOkna(polaczenie, postep)
-                : ((string)null, "Brak konfiguracji polaczenia.");
+                : (null, "Brak konfiguracji polaczenia.");
             if (md != null)
-                WKontekst("04_pelna_diagnostyka_komputera_i_sql.md", md);
-            WKontekst("04_narzedzie_diagnostyczne_log.txt", string.IsNullOrWhiteSpace(log) ? "(brak komunikatow)" : log);
+                DodajTekst("04_pelna_diagnostyka_komputera_i_sql.md", md);
+            DodajTekst("04_narzedzie_diagnostyczne_log.txt", string.IsNullOrWhiteSpace(log) ? "(brak komunikatow)" : log);
         }
         catch (Exception ex)
         {
-            WKontekst("04_narzedzie_diagnostyczne_BLAD.txt", ex.GetType().Name + ": " + ex.Message);
+            DodajTekst("04_narzedzie_diagnostyczne_BLAD.txt", ex.GetType().Name + ": " + ex.Message);
         }
 
         postep?.Invoke("Bledy w dzienniku zdarzen Windows...");
-        WKontekst("03_zdarzenia_windows.txt", ZbieraczInformacji.Bezpiecznie("zdarzenia", () => ZbieraczInformacji.ZdarzeniaWindows(NazwaAplikacji)));
+        DodajTekst("03_zdarzenia_windows.txt", ZbieraczInformacji.Bezpiecznie("zdarzenia", () => ZbieraczInformacji.ZdarzeniaWindows(NazwaAplikacji)));
 
         postep?.Invoke("Konfiguracja (bez hasel)...");
         if (polaczenie != null)
@@ -89,7 +89,7 @@ public static class PakietDiagnostyczny
             // An empty password stays empty, so support can still tell whether one was set.
             bezHasel.HasloZaszyfrowane = string.IsNullOrEmpty(bezHasel.HasloZaszyfrowane) ? "" : "***";
             bezHasel.HasloOperatoraNexoZaszyfrowane = string.IsNullOrEmpty(bezHasel.HasloOperatoraNexoZaszyfrowane) ? "" : "***";
-            WKontekst("konfiguracja/polaczenie_mssql_bez_hasel.json", JsonSerializer.Serialize(bezHasel, PlikJson.Opcje));
+            DodajTekst("konfiguracja/polaczenie_mssql_bez_hasel.json", JsonSerializer.Serialize(bezHasel, PlikJson.Opcje));
         }
         foreach (var p in VelvatixKontekst.Aplikacja.PlikiKonfiguracjiDoDiagnostyki)
         {
@@ -117,7 +117,7 @@ public static class PakietDiagnostyczny
                 }
                 catch (IOException ex)
                 {
-                    WKontekst("logi/BLAD_" + Path.GetFileName(plik) + ".txt", ex.Message);
+                    DodajTekst("logi/BLAD_" + Path.GetFileName(plik) + ".txt", ex.Message);
                 }
             }
         }
@@ -149,7 +149,7 @@ public static class PakietDiagnostyczny
         // 1500 bytes shows 1 KB.
         VelvatixKontekst.Aplikacja.Dziennik.Info($"Pakiet diagnostyczny zapisany: {Path.GetFileName(sciezkaZip)} ({new FileInfo(sciezkaZip).Length / 1024} KB, plikow: {pliki.Count})");
 
-        void WKontekst(string nazwa, string tekst) =>
+        void DodajTekst(string nazwa, string tekst) =>
             pliki.Add((nazwa, new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes(tekst)).ToArray()));
     }
 
@@ -186,8 +186,8 @@ public static class PakietDiagnostyczny
             sb.AppendLine();
             try
             {
-                var (oficjalna, wirtualna) = Sfera.BibliotekiNexo.WersjaBazy(polaczenie);
-                sb.AppendLine($"Wersja nexo wg bazy: {oficjalna}; wdrozenie: {wirtualna}");
+                var (wersja, wdrozenie) = Sfera.BibliotekiNexo.WersjaBazy(polaczenie);
+                sb.AppendLine($"Wersja nexo wg bazy: {wersja}; wdrozenie: {wdrozenie}");
             }
             catch (Exception ex) { sb.AppendLine($"Wersja nexo wg bazy: BLAD {ex.Message.Split('\n')[0]}"); }
 

@@ -34,7 +34,7 @@ public static class BibliotekiNexo
     {
         // Both handlers fire only after default probing has failed, so libraries found next to the
         // program take precedence over the copy.
-        System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += Rozwiaz;
+        AssemblyLoadContext.Default.Resolving += Rozwiaz;
         AssemblyLoadContext.Default.ResolvingUnmanagedDll += RozwiazNatywna;
     }
 
@@ -92,7 +92,7 @@ public static class BibliotekiNexo
     /// </summary>
     public static string Przygotuj(PolaczenieMssql c, Action<string>? log = null)
     {
-        void dh(string t)
+        void loguj(string t)
         {
             if (log != null) log(t); else VelvatixKontekst.Aplikacja.Dziennik.Info(t);
         }
@@ -121,7 +121,7 @@ public static class BibliotekiNexo
                 var roznice = zrodlo == null ? new() : PorownajKopie(katalogWersji, zrodlo);
                 if (roznice.Count > 0)
                 {
-                    dh($"Biblioteki nexo {wersja}: kopia rozni sie od {zrodlo} ({string.Join("; ", roznice.Take(5))}) - kopiowanie od nowa");
+                    loguj($"Biblioteki nexo {wersja}: kopia rozni sie od {zrodlo} ({string.Join("; ", roznice.Take(5))}) - kopiowanie od nowa");
                     try
                     {
                         // Skopiuj throws before touching the current copy or after putting it back,
@@ -132,7 +132,7 @@ public static class BibliotekiNexo
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
                     {
-                        dh($"Biblioteki nexo {wersja}: nie odswiezono kopii ({ex.Message}) - uzywam dotychczasowej");
+                        loguj($"Biblioteki nexo {wersja}: nie odswiezono kopii ({ex.Message}) - uzywam dotychczasowej");
                     }
                 }
             }
@@ -141,13 +141,13 @@ public static class BibliotekiNexo
             {
                 var zrodlo = ZnajdzZrodlo(c, wersja, wdrozenie)
                     ?? throw new InvalidOperationException(KomunikatBrakuBibliotek(c, wersja));
-                dh($"Biblioteki nexo {wersja}: kopiowanie z {zrodlo} do {katalogWersji}");
+                loguj($"Biblioteki nexo {wersja}: kopiowanie z {zrodlo} do {katalogWersji}");
                 var sw = Stopwatch.StartNew();
                 Skopiuj(zrodlo, katalogWersji, wersja);
-                dh($"Biblioteki nexo {wersja}: skopiowano w {sw.Elapsed.TotalSeconds:0} s");
+                loguj($"Biblioteki nexo {wersja}: skopiowano w {sw.Elapsed.TotalSeconds:0} s");
                 // Older versions are pruned only after a fresh copy, not after refreshing the same
                 // version.
-                UsunStareKopie(KatalogKopii(c), wersja, dh);
+                UsunStareKopie(KatalogKopii(c), wersja, loguj);
                 Zrodlo = zrodlo;
             }
 
@@ -162,7 +162,7 @@ public static class BibliotekiNexo
             // From here on Rozwiaz handles every assembly name, not only InsERT.*, and Przygotuj
             // never rereads the database version in this process.
             _katalog = katalogWersji;
-            dh($"Biblioteki nexo: wersja {wersja}, katalog {katalogWersji} (zrodlo: {Zrodlo})");
+            loguj($"Biblioteki nexo: wersja {wersja}, katalog {katalogWersji} (zrodlo: {Zrodlo})");
             return katalogWersji;
         }
     }
@@ -239,9 +239,9 @@ public static class BibliotekiNexo
     private static string? PoprzedniaKopia(PolaczenieMssql c, string biezaca) =>
         Podkatalogi(KatalogKopii(c))
             .Where(d => Path.GetFileName(d) != biezaca && File.Exists(Path.Combine(d, PlikZnacznika)))
-            .Select(d => (Wersja: Path.GetFileName(d), Wersja2: Version.TryParse(Path.GetFileName(d), out var v) ? v : null))
-            .Where(x => x.Wersja2 != null)
-            .OrderByDescending(x => x.Wersja2).Select(x => x.Wersja).FirstOrDefault();
+            .Select(d => (Nazwa: Path.GetFileName(d), Wersja: Version.TryParse(Path.GetFileName(d), out var v) ? v : null))
+            .Where(x => x.Wersja != null)
+            .OrderByDescending(x => x.Wersja).Select(x => x.Nazwa).FirstOrDefault();
 
     /// <summary>
     /// Roznice miedzy kopia a zrodlem (brak pliku, inny rozmiar, inna data); pusta lista - kopia zgodna
@@ -300,14 +300,14 @@ public static class BibliotekiNexo
         var kandydaci = new List<string>();
 
         // wdrozenia nexo uzytkownika, ktory uruchomil program
-        var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var nexoBitcom = Path.Combine(roaming, "InsERT", "Deployments", "Nexo");
+        var lokalneDane = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var wdrozeniaNexo = Path.Combine(lokalneDane, "InsERT", "Deployments", "Nexo");
         if (wdrozenie != null)
-            kandydaci.Add(Path.Combine(nexoBitcom, wdrozenie, "Binaries"));
-        kandydaci.AddRange(Podkatalogi(nexoBitcom).Select(d => Path.Combine(d, "Binaries")));
+            kandydaci.Add(Path.Combine(wdrozeniaNexo, wdrozenie, "Binaries"));
+        kandydaci.AddRange(Podkatalogi(wdrozeniaNexo).Select(d => Path.Combine(d, "Binaries")));
 
         // wdrozenia nexo innych uzytkownikow tej stacji
-        foreach (var profile in Podkatalogi(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(roaming)))))
+        foreach (var profile in Podkatalogi(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(lokalneDane)))))
         {
             // Three levels up from the local application data folder, e.g.
             // C:\Users\x\AppData\Local -> C:\Users, is the profiles root. The current user's
