@@ -44,19 +44,19 @@ public sealed record VelvatixAplikacja
     public string GdzieWpisacHaslo { get; init; } = "w ustawieniach polaczenia";
 
     /// <summary>Pliki konfiguracji dolaczane do diagnostyki.</summary>
-    public System.Collections.Generic.IReadOnlyList<string>? PlikiKonfiguracjiDoDiagnostyki { get; init; } = System.Array.Empty<string>();
+    public IReadOnlyList<string>? PlikiKonfiguracjiDoDiagnostyki { get; init; } = Array.Empty<string>();
 
     /// <summary>Dodatkowe kanaly logow dolaczane obok dziennika aplikacji.</summary>
-    public System.Collections.Generic.IReadOnlyList<Velvatix.Wspolne.Logi.KanalLogu> DodatkoweKanalyLogow { get; init; } = System.Array.Empty<Velvatix.Wspolne.Logi.KanalLogu>();
+    public IReadOnlyList<KanalLogu> DodatkoweKanalyLogow { get; init; } = Array.Empty<KanalLogu>();
 
     /// <summary>Dziennik aplikacji.</summary>
-    public required Logi.IDziennikAplikacji Dziennik { get; init; }
+    public required IDziennikAplikacji Dziennik { get; init; }
 
     /// <summary>Dostarcza glowne polaczenie do SQL.</summary>
-    public required System.Func<Velvatix.Wspolne.Konfiguracja.PolaczenieMssql?> Polaczenie { get; init; }
+    public required Func<PolaczenieMssql?> Polaczenie { get; init; }
 
     /// <summary>Opcjonalnie - NIP podmiotu dla danego polaczenia.</summary>
-    public System.Func<Velvatix.Wspolne.Konfiguracja.PolaczenieMssql, string?>? NipPodmiotu { get; init; }
+    public Func<PolaczenieMssql, string?>? NipPodmiotu { get; init; }
 
     /// <summary>Liczba dni okresu demonstracyjnego.</summary>
     public int DniDemo { get; init; } = 14;

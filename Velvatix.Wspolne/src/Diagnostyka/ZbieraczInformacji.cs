@@ -1,4 +1,3 @@
-using System.Data;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
@@ -6,7 +5,6 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text;
-using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
 using Velvatix.Wspolne.Konfiguracja;
@@ -214,32 +212,28 @@ public static class ZbieraczInformacji
         // Exceptions from Open or the SELECT 1 loop propagate out of Sql. Only the Zbierz queries
         // catch their own errors.
         using var cn = new SqlConnection(pol.ZbudujParametry().ConnectionString);
-        try
-        {
-            var sw = Stopwatch.StartNew();
-            cn.Open();
-            sb.AppendLine($"Polaczenie otwarte w {sw.ElapsedMilliseconds} ms");
-            // opóźnienie sieci: 10 prostych zapytań
-            var czasy = new List<double>();
-            // Each round trip is timed separately, so min and max show the spread and not only the
-            // average.
-            for (var i = 0; i < 10; i++) { var s2 = Stopwatch.StartNew(); Skalar(cn, "SELECT 1"); czasy.Add(s2.Elapsed.TotalMilliseconds); }
-            sb.AppendLine($"SELECT 1 x10: min {czasy.Min():0.0} / srednio {czasy.Average():0.0} / max {czasy.Max():0.0} ms");
+        var sw = Stopwatch.StartNew();
+        cn.Open();
+        sb.AppendLine($"Polaczenie otwarte w {sw.ElapsedMilliseconds} ms");
+        // opóźnienie sieci: 10 prostych zapytań
+        var czasy = new List<double>();
+        // Each round trip is timed separately, so min and max show the spread and not only the
+        // average.
+        for (var i = 0; i < 10; i++) { var s2 = Stopwatch.StartNew(); Skalar(cn, "SELECT 1"); czasy.Add(s2.Elapsed.TotalMilliseconds); }
+        sb.AppendLine($"SELECT 1 x10: min {czasy.Min():0.0} / srednio {czasy.Average():0.0} / max {czasy.Max():0.0} ms");
 
-            Zbierz("Wersja", "SELECT @@VERSION AS Wersja", 200);
-            Zbierz("Instancja", "SELECT SERVERPROPERTY('MachineName') AS Komputer, SERVERPROPERTY('ServerName') AS Serwer, SERVERPROPERTY('ProductVersion') AS Wersja, SERVERPROPERTY('ProductLevel') AS Poziom, SERVERPROPERTY('ProductUpdateLevel') AS Aktualizacja, SERVERPROPERTY('Edition') AS Edycja, SERVERPROPERTY('IsClustered') AS Klaster, SERVERPROPERTY('Collation') AS Collation", 200);
-            Zbierz("Zasoby widziane przez SQL (typ maszyny, CPU, pamiec)", "SELECT cpu_count AS Procesory, hyperthread_ratio AS HT, physical_memory_kb/1024 AS PamiecMB, committed_kb/1024 AS ZatwierdzonaMB, virtual_machine_type_desc AS TypMaszyny, sqlserver_start_time AS StartSQL FROM sys.dm_os_sys_info", 200);
-            Zbierz("Pamiec systemu widziana przez SQL", "SELECT total_physical_memory_kb/1024 AS RazemMB, available_physical_memory_kb/1024 AS WolneMB, system_memory_state_desc AS Stan FROM sys.dm_os_sys_memory", 200);
-            Zbierz("System hosta", "SELECT host_platform, host_distribution, host_release FROM sys.dm_os_host_info", 200);
-            Zbierz("Konfiguracja istotna dla wydajnosci", "SELECT name AS Nazwa, value_in_use AS Wartosc FROM sys.configurations WHERE name IN ('max server memory (MB)','min server memory (MB)','max degree of parallelism','cost threshold for parallelism','optimize for ad hoc workloads','remote query timeout (s)')", 200);
-            // sys.master_files sizes are 8 KB pages, so 12800 pages gives 100 MB. The LEFT JOIN
-            // keeps databases without visible files, and their size is NULL.
-            Zbierz("Bazy (nazwa, stan, tryb, poziom zgodnosci, rozmiar MB)", "SELECT d.name AS Baza, d.state_desc AS Stan, d.recovery_model_desc AS Tryb, d.compatibility_level AS Zgodnosc, CAST(SUM(f.size)*8.0/1024 AS bigint) AS RozmiarMB FROM sys.databases d LEFT JOIN sys.master_files f ON f.database_id = d.database_id GROUP BY d.name, d.state_desc, d.recovery_model_desc, d.compatibility_level ORDER BY d.name", 200);
-            Zbierz("Sesje uzytkownikow wg programu", "SELECT ISNULL(program_name,'') AS Program, COUNT(*) AS Sesji FROM sys.dm_exec_sessions WHERE is_user_process = 1 GROUP BY program_name ORDER BY COUNT(*) DESC", 40);
-            Zbierz("Uprawnienia konta (istotne dla demo/licencji i tabel pomocniczych)", "SELECT SUSER_SNAME() AS Konto, IS_SRVROLEMEMBER('sysadmin') AS Sysadmin, HAS_PERMS_BY_NAME(DB_NAME(),'DATABASE','CREATE TABLE') AS CreateTable, DB_NAME() AS BiezacaBaza", 200);
-            return sb.ToString();
-        }
-        finally { }
+        Zbierz("Wersja", "SELECT @@VERSION AS Wersja", 200);
+        Zbierz("Instancja", "SELECT SERVERPROPERTY('MachineName') AS Komputer, SERVERPROPERTY('ServerName') AS Serwer, SERVERPROPERTY('ProductVersion') AS Wersja, SERVERPROPERTY('ProductLevel') AS Poziom, SERVERPROPERTY('ProductUpdateLevel') AS Aktualizacja, SERVERPROPERTY('Edition') AS Edycja, SERVERPROPERTY('IsClustered') AS Klaster, SERVERPROPERTY('Collation') AS Collation", 200);
+        Zbierz("Zasoby widziane przez SQL (typ maszyny, CPU, pamiec)", "SELECT cpu_count AS Procesory, hyperthread_ratio AS HT, physical_memory_kb/1024 AS PamiecMB, committed_kb/1024 AS ZatwierdzonaMB, virtual_machine_type_desc AS TypMaszyny, sqlserver_start_time AS StartSQL FROM sys.dm_os_sys_info", 200);
+        Zbierz("Pamiec systemu widziana przez SQL", "SELECT total_physical_memory_kb/1024 AS RazemMB, available_physical_memory_kb/1024 AS WolneMB, system_memory_state_desc AS Stan FROM sys.dm_os_sys_memory", 200);
+        Zbierz("System hosta", "SELECT host_platform, host_distribution, host_release FROM sys.dm_os_host_info", 200);
+        Zbierz("Konfiguracja istotna dla wydajnosci", "SELECT name AS Nazwa, value_in_use AS Wartosc FROM sys.configurations WHERE name IN ('max server memory (MB)','min server memory (MB)','max degree of parallelism','cost threshold for parallelism','optimize for ad hoc workloads','remote query timeout (s)')", 200);
+        // sys.master_files sizes are 8 KB pages, so 12800 pages gives 100 MB. The LEFT JOIN
+        // keeps databases without visible files, and their size is NULL.
+        Zbierz("Bazy (nazwa, stan, tryb, poziom zgodnosci, rozmiar MB)", "SELECT d.name AS Baza, d.state_desc AS Stan, d.recovery_model_desc AS Tryb, d.compatibility_level AS Zgodnosc, CAST(SUM(f.size)*8.0/1024 AS bigint) AS RozmiarMB FROM sys.databases d LEFT JOIN sys.master_files f ON f.database_id = d.database_id GROUP BY d.name, d.state_desc, d.recovery_model_desc, d.compatibility_level ORDER BY d.name", 200);
+        Zbierz("Sesje uzytkownikow wg programu", "SELECT ISNULL(program_name,'') AS Program, COUNT(*) AS Sesji FROM sys.dm_exec_sessions WHERE is_user_process = 1 GROUP BY program_name ORDER BY COUNT(*) DESC", 40);
+        Zbierz("Uprawnienia konta (istotne dla demo/licencji i tabel pomocniczych)", "SELECT SUSER_SNAME() AS Konto, IS_SRVROLEMEMBER('sysadmin') AS Sysadmin, HAS_PERMS_BY_NAME(DB_NAME(),'DATABASE','CREATE TABLE') AS CreateTable, DB_NAME() AS BiezacaBaza", 200);
+        return sb.ToString();
 
         object? Skalar(SqlConnection c, string sql) { using var cmd = c.CreateCommand(); cmd.CommandText = sql; return cmd.ExecuteScalar(); }
 
