@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using System.Text;
 
