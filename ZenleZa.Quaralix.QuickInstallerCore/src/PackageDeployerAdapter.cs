@@ -147,7 +147,7 @@ namespace ZenleZa.Quaralix.QuickInstallerCore
         internal (string Wersja, string[] Skroty) GetPackageInfo(string packageFilePath)
         {
             var packagePath = TemporaryPayload.GetItem(packageFilePath);
-            var result = (Tuple<string, string[]>)PackageDeployer.GetType("PackageDeployer.Deployer").InvokeMember("GetPackageInfo", BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, new object[] { packagePath });
+            var result = (Tuple<string, string[]>)TypeDeployer.InvokeMember("GetPackageInfo", BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, new object[] { packagePath });
             return (result.Item1, result.Item2);
         }
 
